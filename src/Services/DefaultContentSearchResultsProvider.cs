@@ -8,6 +8,7 @@ using OrchardCore.ContentManagement;
 using OrchardCore.ContentManagement.Records;
 using YesSql;
 using YesSql.Services;
+using ISession = YesSql.ISession;
 
 namespace ZenriTra.OrchardCore.EditorJs.Services;
 

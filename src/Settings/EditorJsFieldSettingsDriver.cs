@@ -129,7 +129,7 @@ public sealed class EditorJsFieldSettingsDriver : ContentPartFieldDefinitionDisp
         {
             EditorConfiguration = editorConfiguration,
             LinkableContentTypes = model.LinkableContentTypes
-                .Split(['\r', '\n', ',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                ?.Split(['\r', '\n', ',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? [],
             Placeholder = model.Placeholder?.Trim() ?? string.Empty
         });
 
