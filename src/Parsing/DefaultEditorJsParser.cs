@@ -765,8 +765,9 @@ public sealed partial class DefaultEditorJsParser : IEditorJsParser
     }
 
     /// <summary>
-    /// Removes everything from each '&lt;' to the next '&gt;'. Text after a '&lt;' that is never
-    /// closed is dropped.
+    /// Removes everything from each '&lt;' to the next '&gt;' and decodes the entities left, so the
+    /// text is encoded only once where it is written. Text after a '&lt;' that is never closed is
+    /// dropped.
     /// </summary>
     private static string StripTags(string html)
     {
@@ -795,7 +796,7 @@ public sealed partial class DefaultEditorJsParser : IEditorJsParser
             }
         }
 
-        return builder.ToString();
+        return System.Net.WebUtility.HtmlDecode(builder.ToString());
     }
 
     [GeneratedRegex("-+")]

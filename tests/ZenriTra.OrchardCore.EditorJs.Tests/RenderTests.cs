@@ -78,14 +78,14 @@ public sealed class RenderTests
     public async Task GivesHeadingsLevelsAndUniqueAnchors()
     {
         var html = await RenderAsync("""
-            {"type":"header","data":{"text":"Café, Bar!","level":1}},
+            {"type":"header","data":{"text":"Café & Bar!","level":1}},
             {"type":"header","data":{"text":"Cafe <i>Bar</i>","level":4}},
             {"type":"header","data":{"text":"cafe bar"}},
             {"type":"header","data":{"text":"!!"}}
             """);
 
         Assert.Equal("""
-            <h2 id="cafe-bar">Café, Bar!</h2>
+            <h2 id="cafe-bar">Café &amp; Bar!</h2>
             <h3 id="cafe-bar-2">Cafe <i>Bar</i></h3>
             <h2 id="cafe-bar-3">cafe bar</h2>
             <h2 id="section-2">!!</h2>
@@ -97,13 +97,13 @@ public sealed class RenderTests
     public async Task GivesMediaImagesPublicUrlsSrcsetAltAndDimensions()
     {
         var html = await RenderAsync("""
-            {"type":"image","data":{"mediaPath":"a.jpg","caption":"<b>Team</b>","width":800,"height":600}},
+            {"type":"image","data":{"mediaPath":"a.jpg","caption":"<b>Team & co</b>","width":800,"height":600}},
             {"type":"image","data":{"file":{"url":"/b.jpg"},"alt":"B","decorative":true,"width":800}}
             """);
 
         var srcset = string.Join(", ", new[] { 640, 960, 1280, 1600 }.Select(width => $"/media/a.jpg?width={width}&amp;format=webp&amp;quality=82 {width}w"));
         Assert.Equal($"""
-            <figure class="editorjs-image"><img src="/media/a.jpg" alt="Team" loading="lazy" decoding="async" srcset="{srcset}" sizes="(min-width: 900px) 760px, calc(100vw - 40px)" width="800" height="600"><figcaption><b>Team</b></figcaption></figure>
+            <figure class="editorjs-image"><img src="/media/a.jpg" alt="Team &amp; co" loading="lazy" decoding="async" srcset="{srcset}" sizes="(min-width: 900px) 760px, calc(100vw - 40px)" width="800" height="600"><figcaption><b>Team &amp; co</b></figcaption></figure>
             <figure class="editorjs-image"><img src="/b.jpg" alt="" loading="lazy" decoding="async"></figure>
 
             """, html);
