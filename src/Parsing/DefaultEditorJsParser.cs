@@ -653,10 +653,7 @@ public sealed partial class DefaultEditorJsParser : IEditorJsParser
 
     private static string GetNestedString(EditorJsBlock block, string propertyName, string nestedPropertyName)
     {
-        return block.TryGetProperty(propertyName, out var element) && element.ValueKind == JsonValueKind.Object &&
-            element.TryGetProperty(nestedPropertyName, out var nested)
-            ? EditorJsBlock.GetString(nested)
-            : string.Empty;
+        return block.GetObjectString(propertyName, nestedPropertyName);
     }
 
     private static string GetNestedString(EditorJsBlock block, string propertyName, string nestedPropertyName, string secondNestedPropertyName)
