@@ -62,13 +62,10 @@ public sealed class ModuleHost : IDisposable
         services.AddHttpContextAccessor();
         services.AddMvcCore();
         services.AddRouting();
+        var displayAction = new { area = "OrchardCore.Contents", controller = "Item", action = "Display" };
         services.AddSingleton<EndpointDataSource>(new DefaultEndpointDataSource(new RouteEndpoint(
             _ => Task.CompletedTask,
-            RoutePatternFactory.Parse(
-                "Contents/ContentItems/{contentItemId}",
-                defaults: new { area = "OrchardCore.Contents", controller = "Item", action = "Display" },
-                parameterPolicies: null,
-                requiredValues: new { area = "OrchardCore.Contents", controller = "Item", action = "Display" }),
+            RoutePatternFactory.Parse("Contents/ContentItems/{contentItemId}", displayAction, parameterPolicies: null, requiredValues: displayAction),
             order: 0,
             EndpointMetadataCollection.Empty,
             "Content item display")));
