@@ -758,7 +758,7 @@ public sealed partial class DefaultEditorJsParser : IEditorJsParser
             }
         }
 
-        return MyRegex().Replace(builder.ToString(), "-").Trim('-');
+        return HyphenRunsRegex().Replace(builder.ToString(), "-").Trim('-');
     }
 
     /// <summary>
@@ -797,5 +797,5 @@ public sealed partial class DefaultEditorJsParser : IEditorJsParser
     }
 
     [GeneratedRegex("-+")]
-    private static partial Regex MyRegex();
+    private static partial Regex HyphenRunsRegex();
 }
