@@ -155,7 +155,7 @@ public sealed class EditorJsFieldSettingsDriver : ContentPartFieldDefinitionDisp
         }
     }
 
-    private static string NormalizeEditorConfiguration(string configuration)
+    private static string NormalizeEditorConfiguration(string? configuration)
     {
         if (string.IsNullOrWhiteSpace(configuration))
         {
@@ -269,7 +269,7 @@ public sealed class EditorJsFieldSettingsDriver : ContentPartFieldDefinitionDisp
 
     private static void ValidateListToolSettings(JsonObject toolConfiguration)
     {
-        string[] configuredStyles = null;
+        string[]? configuredStyles = null;
 
         if (toolConfiguration.TryGetPropertyValue("allowedStyles", out var allowedStylesNode) && allowedStylesNode is not null)
         {
@@ -315,7 +315,7 @@ public sealed class EditorJsFieldSettingsDriver : ContentPartFieldDefinitionDisp
 
     private static void ValidateHeaderToolSettings(JsonObject toolConfiguration)
     {
-        int[] configuredLevels = null;
+        int[]? configuredLevels = null;
 
         if (toolConfiguration.TryGetPropertyValue("levels", out var levelsNode) && levelsNode is not null)
         {
