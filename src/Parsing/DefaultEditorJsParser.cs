@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Net;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -793,7 +794,7 @@ public sealed partial class DefaultEditorJsParser : IEditorJsParser
             }
         }
 
-        return System.Net.WebUtility.HtmlDecode(builder.ToString());
+        return WebUtility.HtmlDecode(builder.ToString());
     }
 
     [GeneratedRegex("-+")]
